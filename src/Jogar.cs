@@ -96,8 +96,8 @@ static class Jogar
     // Icone + titulo do proprio jogo na janela do motor.
     static void Vestir(Process p)
     {
-        IntPtr icone = IntPtr.Zero;
-        try { icone = Icon.ExtractAssociatedIcon(Application.ExecutablePath).Handle; } catch { }
+        Icon icone = null; // a thread segura o Icon vivo: o GC nao destroi o handle
+        try { icone = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
         new Thread(delegate()
         {
             StringBuilder sb = new StringBuilder(256);
@@ -114,10 +114,10 @@ static class Jogar
                         sb.Length = 0;
                         GetWindowText(h, sb, 256);
                         if (sb.ToString() != TITULO) SetWindowText(h, TITULO);
-                        if (h != ultimo && icone != IntPtr.Zero)
+                        if (h != ultimo && icone != null)
                         {
-                            SendMessage(h, 0x80, new IntPtr(0), icone); // WM_SETICON peq.
-                            SendMessage(h, 0x80, new IntPtr(1), icone); // e o grande
+                            SendMessage(h, 0x80, new IntPtr(0), icone.Handle); // WM_SETICON peq.
+                            SendMessage(h, 0x80, new IntPtr(1), icone.Handle); // e o grande
                             ultimo = h;
                         }
                     }
