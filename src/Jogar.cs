@@ -259,10 +259,10 @@ class Atualizador : Form
             // O que ja esta no disco (caminho + md5). Primeira vez: calcula
             // o md5 de cada arquivo (mais lento, uma vez so).
             Dictionary<string, string> local = new Dictionary<string, string>();
-            string voto = Path.Combine(jogo, LOCAL);
-            if (File.Exists(voto))
+            string arquivoLocal = Path.Combine(jogo, LOCAL);
+            if (File.Exists(arquivoLocal))
             {
-                foreach (string ln in File.ReadAllLines(voto))
+                foreach (string ln in File.ReadAllLines(arquivoLocal))
                 {
                     string[] p = ln.Split('\t');
                     if (p.Length == 2) local[p[0]] = p[1];
