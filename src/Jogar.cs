@@ -248,8 +248,7 @@ class Atualizador : Form
             List<string[]> manifesto = new List<string[]>();
             foreach (string linha in ((string)Tag).Split('\n'))
             {
-                string l = linha.TrimEnd('\r');
-                string[] p = l.Split('\t');
+                string[] p = linha.TrimEnd('\r').Split('\t');
                 if (p.Length != 4) continue;
                 string rel = p[3];
                 if (rel.Contains("..") || Path.IsPathRooted(rel) || rel.StartsWith("/")) continue; // sem escapar da pasta jogo\
